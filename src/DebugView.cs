@@ -383,7 +383,7 @@ namespace BotanicOwnerDebug
                 string label;
                 if (key.Kind == OwnerKind.Server) label = "Server";
                 else if (key.Kind == OwnerKind.Unowned) label = "Unowned";
-                else if (key.Kind == OwnerKind.UnknownOrMissing) label = "Unknown owner / missing ZDO";
+                else if (key.Kind == OwnerKind.Unknown) label = "Unknown owner / missing ZDO";
                 else label = (names.TryGetValue(key.Uid, out string found) ? found : "Owner") + " [" + key.Uid + "]";
                 Legend.Add(new KeyValuePair<OwnerKey, string>(key, label));
             }
@@ -668,6 +668,24 @@ namespace BotanicOwnerDebug
             {
                 if (__instance is ZNetView) view.Remove((ZNetView)__instance);
                 else if (__originalMethod.Name == "Shutdown") view.Clear();
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// AddInstance registers the view it was given, an owner change queues its ZDO, and an
+        /// equipment change rescans the models. Exceptions are swallowed as in the prefix.
+        /// </summary>
+        [HarmonyPostfix]
+        private static void After(object __instance, object[] __args)
+        {
+            var view = Plugin.Instance ? Plugin.Instance.View : null;
+            if (view == null) return;
+            try
+            {
+                if (__instance is ZNetScene) view.Add(__args[0] as ZDO, __args[1] as ZNetView);
+                else if (__instance is ZDO) view.Changed((ZDO)__instance);
+                else if (__instance is VisEquipment) view.ModelsChanged((VisEquipment)__instance);
             }
             catch { }
         }
