@@ -63,20 +63,12 @@ namespace Example
             foreach (string row in GUI.shown) System.Console.WriteLine("  " + row);
             Camera camera = Camera.main;
             // The paint held in a renderer's slots during the render, and put back after it.
-            var painted = camera.slots.SelectMany(s => s.Value.Where((m, i) => m != s.Key.sharedMaterials[i]).Select(m => Name(s.Key) + " #" + Hex(m) + " painted"));
-            var coloured = camera.drawn.Select(d => Name(d.renderer) + " #" + Hex(d.material)).Concat(painted).Distinct().ToList();
+            var painted = camera.slots.SelectMany(s => s.Value.Zip(s.Key.sharedMaterials).Where(m => m.First != m.Second).Select(m => World.Name(s.Key) + " #" + World.Hex(m.First) + " painted"));
+            var coloured = camera.drawn.Select(d => World.Name(d.renderer) + " #" + World.Hex(d.material)).Concat(painted).Distinct().ToList();
             System.Console.WriteLine("  overlay: " + (coloured.Count > 0 ? string.Join(", ", coloured) : "nothing"));
             System.Console.WriteLine("  player input " + (Player.m_localPlayer.m_tookInput ? "through" : "held")
                 + ", scroll wheel " + (camera.GetComponent<GameCamera>().m_scroll != 0f ? "through" : "held")
                 + ", pause menu " + (Menu.IsVisible() ? "open" : "shut"));
         }
-
-        private static string Name(Renderer renderer)
-        {
-            Transform root = renderer.transform.root;
-            return root == renderer.transform ? root.name : root.name + "/" + renderer.name;
-        }
-
-        private static string Hex(Material material) { return ColorUtility.ToHtmlStringRGB(material.GetColor("_Color")); }
     }
 }

@@ -121,6 +121,15 @@ namespace Example
 
         public static ZDO Zdo(string name) { return Objects[name].GetComponent<ZNetView>().GetZDO(); }
 
+        // An object by its name, or a part of it as object/part.
+        public static string Name(Renderer renderer)
+        {
+            Transform root = renderer.transform.root;
+            return root == renderer.transform ? root.name : root.name + "/" + renderer.name;
+        }
+
+        public static string Hex(Material material) { return ColorUtility.ToHtmlStringRGB(material.GetColor("_Color")); }
+
         public static void Own(string name, long uid) { Zdo(name).SetOwner(uid); }
 
         public static void Spawn(string name)

@@ -35,12 +35,7 @@ namespace BotanicOwnerDebug.Tests
         // What the last render drew through the command buffer: object, or object/part, to colour.
         protected static Dictionary<string, string> Drawn()
         {
-            return Camera.main.drawn.ToDictionary(d => Name(d.renderer), d => ColorUtility.ToHtmlStringRGB(d.material.GetColor("_Color")));
-        }
-
-        protected static string Name(Renderer renderer)
-        {
-            return renderer.transform.root == renderer.transform ? renderer.name : renderer.transform.root.name + "/" + renderer.name;
+            return Camera.main.drawn.ToDictionary(d => World.Name(d.renderer), d => World.Hex(d.material));
         }
 
         private protected static string Colour(OwnerKind kind, long uid = 0)

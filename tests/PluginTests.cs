@@ -164,7 +164,7 @@ namespace BotanicOwnerDebug.Tests
             Assert.Equal(new Dictionary<string, string> { { "wolf", owner }, { "wolf-2", owner } }, Drawn());
             // The paint is in the slots while the camera renders and gone after it.
             var painted = Camera.main.slots.Where(s => s.Value[0] != s.Key.sharedMaterials[0])
-                .ToDictionary(s => Name(s.Key), s => ColorUtility.ToHtmlStringRGB(s.Value[0].GetColor("_Color")));
+                .ToDictionary(s => World.Name(s.Key), s => World.Hex(s.Value[0]));
             Assert.Equal(new Dictionary<string, string> { { "troll", "FF0000" }, { "troll-2", "FFA60D" } }, painted);
             Assert.True(Shown("■  Stretched fake playback") && Shown("■  Final smoothing"));
             World.Unload();

@@ -177,7 +177,7 @@ namespace BotanicOwnerDebug.Tests
         {
             var data = new ZDO();
             data.SetOwnerInternal(2);
-            TmlDebug.Bind(typeof(TooManyLags.OwnerDebugApi).Assembly);
+            TmlDebug.Bind(typeof(RuleTests).Assembly);
             Assert.True(TmlDebug.Installed && TmlDebug.Supported);
             // Category returns long, so it stays unbound and the local classification answers.
             Assert.Equal(0, TmlDebug.Category(null));
