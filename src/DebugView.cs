@@ -517,7 +517,7 @@ namespace BotanicOwnerDebug
                     detected.Live = Valid(detected.Data.m_uid, detected);
                     detected.CheckedFrame = frame;
                     if (categories >= 0 && detected.Actor)
-                        detected.Category = detected.Actor.IsTamed() ? 8 : 16;
+                        detected.Category = detected.Actor.IsTamed() ? DebugCategories.Tamed : DebugCategories.Hostile;
                     detected.Phase = testMode && detected.Mob ? TmlDebug.Phase(detected.Data) : -1;
                     detected.Presenting = detected.Mob && TmlDebug.Presenting(detected.Data);
                 }
@@ -525,9 +525,10 @@ namespace BotanicOwnerDebug
                 // filter applies.
                 if (!detected.Live || (testMode ? detected.Phase < 0
                     : categories >= 0 && (detected.Category & categories) == 0)) continue;
-                // Phases 2 and above map onto owner kinds from 4 + phase, so phase 2 uses kind 6.
+                // Phases 2 and above map onto owner kinds from OldOwner + phase, so phase 2 uses
+                // Playback.
                 var key = testMode && detected.Phase >= 2
-                    ? new OwnerKey { Kind = (OwnerKind)(4 + detected.Phase) }
+                    ? new OwnerKey { Kind = OwnerKind.OldOwner + detected.Phase }
                     : detected.Owner;
                 // Presenting mobs get their material slots swapped directly and are queued for
                 // restore after rendering; all others are drawn again through the command buffer,
