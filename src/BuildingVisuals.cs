@@ -116,8 +116,7 @@ namespace BotanicOwnerDebug
                 return false;
             }
 
-            string name = source.shader.name;
-            return !EffectShader(name);
+            return !EffectShader(source.shader.name);
         }
 
         /// <summary>

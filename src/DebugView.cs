@@ -268,7 +268,6 @@ namespace BotanicOwnerDebug
             entry.Category = TmlDebug.Category(entry.View);
             entry.Actor = entry.View.GetComponent<Character>();
             entry.Interactive = !entry.Mob && BuildingVisuals.Interactive(entry.View);
-            var ownActor = entry.View.GetComponent<Character>();
             seen.Clear();
             var ownItem = entry.View.GetComponent<ItemDrop>();
             foreach (var renderer in entry.View.GetComponentsInChildren<Renderer>(true))
@@ -277,7 +276,7 @@ namespace BotanicOwnerDebug
                     || renderer.GetComponentInParent<ZNetView>() != entry.View) continue;
                 var item = renderer.GetComponentInParent<ItemDrop>();
                 var actor = renderer.GetComponentInParent<Character>();
-                if (item && item != ownItem || actor is Player || actor && !ReferenceEquals(actor, ownActor)) continue;
+                if (item && item != ownItem || actor is Player || actor && !ReferenceEquals(actor, entry.Actor)) continue;
                 seen.Add(renderer);
                 entry.Parts.Add(renderer);
                 sourceMaterials.Clear();
@@ -389,7 +388,7 @@ namespace BotanicOwnerDebug
             }
             // Sorting by kind, then uid, then label keeps the legend order stable between
             // refreshes.
-            Legend.Sort((a, b) => CompareOwners(a, b));
+            Legend.Sort(CompareOwners);
             nextRefresh = Time.unscaledTime + 1f;
         }
 
@@ -419,8 +418,7 @@ namespace BotanicOwnerDebug
         {
             int kind = left.Key.Kind.CompareTo(right.Key.Kind);
             if (kind != 0) return kind;
-            long uid = left.Key.Uid, other = right.Key.Uid;
-            int value = uid.CompareTo(other);
+            int value = left.Key.Uid.CompareTo(right.Key.Uid);
             return value == 0 ? StringComparer.Ordinal.Compare(left.Value, right.Value) : value;
         }
 

@@ -84,8 +84,7 @@ namespace BotanicOwnerDebug
         {
             // A different ZNet instance means a new connection. The view, player colour slots and
             // bridge are rebuilt, so colours never carry over between connections.
-            bool networkChanged = !ReferenceEquals(colourNetwork, ZNet.instance);
-            if (networkChanged)
+            if (!ReferenceEquals(colourNetwork, ZNet.instance))
             {
                 Stop();
                 OwnerColour.Reset();
