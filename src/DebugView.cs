@@ -51,7 +51,7 @@ namespace BotanicOwnerDebug
         #region drawState
         private readonly NativeColours colours = new NativeColours();
         private float nextRefresh;
-        private float maxDistance;
+        private float maxSqrDistance;
         private long server;
         private int frame;
         #endregion
@@ -243,9 +243,9 @@ namespace BotanicOwnerDebug
         internal void ModelsChanged(Component source)
         {
             if (!source) return;
-            var nativeView = source.GetComponentInParent<ZNetView>();
+            var view = source.GetComponentInParent<ZNetView>();
             ZDOID id;
-            if (nativeView && byView.TryGetValue(nativeView, out id)) models.Add(id);
+            if (view && byView.TryGetValue(view, out id)) models.Add(id);
         }
 
         /// <summary>
@@ -481,7 +481,7 @@ namespace BotanicOwnerDebug
             commands.Clear();
             // Squared once here so that per-part distance tests can use sqrMagnitude without a
             // square root.
-            maxDistance = distance * distance;
+            maxSqrDistance = distance * distance;
             colours.Configure(seed, strength);
             // Frame stamp that limits the validity and phase checks to once per entry per frame,
             // even for entries with many renderers.
@@ -507,31 +507,31 @@ namespace BotanicOwnerDebug
                 int layer = renderer.gameObject.layer;
                 // Skips layers that this camera would not draw anyway.
                 if ((camera.cullingMask & (1 << layer)) == 0) continue;
-                if ((bounds.center - cameraPosition).sqrMagnitude > maxDistance) continue;
+                if ((bounds.center - cameraPosition).sqrMagnitude > maxSqrDistance) continue;
                 if (!GeometryUtility.TestPlanesAABB(planes, bounds)) continue;
-                var detected = part.Entry;
-                if (detected.CheckedFrame != frame)
+                var entry = part.Entry;
+                if (entry.CheckedFrame != frame)
                 {
-                    detected.Live = Valid(detected.Data.m_uid, detected);
-                    detected.CheckedFrame = frame;
-                    if (categories >= 0 && detected.Actor)
-                        detected.Category = detected.Actor.IsTamed() ? DebugCategories.Tamed : DebugCategories.Hostile;
-                    detected.Phase = testMode && detected.Mob ? TmlDebug.Phase(detected.Data) : -1;
-                    detected.Presenting = detected.Mob && TmlDebug.Presenting(detected.Data);
+                    entry.Live = Valid(entry.Data.m_uid, entry);
+                    entry.CheckedFrame = frame;
+                    if (categories >= 0 && entry.Actor)
+                        entry.Category = entry.Actor.IsTamed() ? DebugCategories.Tamed : DebugCategories.Hostile;
+                    entry.Phase = testMode && entry.Mob ? TmlDebug.Phase(entry.Data) : -1;
+                    entry.Presenting = entry.Mob && TmlDebug.Presenting(entry.Data);
                 }
                 // Test mode shows only mobs with a phase of 0 or more; otherwise the category
                 // filter applies.
-                if (!detected.Live || (testMode ? detected.Phase < 0
-                    : categories >= 0 && (detected.Category & categories) == 0)) continue;
+                if (!entry.Live || (testMode ? entry.Phase < 0
+                    : categories >= 0 && (entry.Category & categories) == 0)) continue;
                 // Phases 2 and above map onto owner kinds from OldOwner + phase, so phase 2 uses
                 // Playback.
-                var key = testMode && detected.Phase >= 2
-                    ? new OwnerKey { Kind = OwnerKind.OldOwner + detected.Phase }
-                    : detected.Owner;
+                var key = testMode && entry.Phase >= 2
+                    ? new OwnerKey { Kind = OwnerKind.OldOwner + entry.Phase }
+                    : entry.Owner;
                 // Presenting mobs get their material slots swapped directly and are queued for
                 // restore after rendering; all others are drawn again through the command buffer,
                 // one draw per tinted submesh.
-                if (detected.Presenting)
+                if (entry.Presenting)
                 {
                     if (part.Paint == null) part.Paint = new PresentationPaint(renderer);
                     presentationPaint.Add(part.Paint);
