@@ -15,7 +15,6 @@ namespace BotanicOwnerDebug
     /// </summary>
     internal sealed class DebugView : IDisposable
     {
-        #region nativeState
         private readonly Harmony hooks = new Harmony("botanic.owner.debug");
         private readonly Dictionary<ZDOID, Entry> entries = new Dictionary<ZDOID, Entry>();
         private readonly Dictionary<ZNetView, ZDOID> byView = new Dictionary<ZNetView, ZDOID>();
@@ -23,8 +22,6 @@ namespace BotanicOwnerDebug
         private readonly Dictionary<Renderer, Part> interactiveParts = new Dictionary<Renderer, Part>();
         private readonly Dictionary<Renderer, Part> mobParts = new Dictionary<Renderer, Part>();
         private readonly Func<ZNetScene, Dictionary<ZDO, ZNetView>> instances;
-        #endregion
-        #region captureState
         private ZDOMan world;
         private ZNetScene scene;
         private ZNet network;
@@ -35,8 +32,6 @@ namespace BotanicOwnerDebug
         private bool testMode;
         private int categories = -1;
         private readonly List<PresentationPaint> presentationPaint = new List<PresentationPaint>();
-        #endregion
-        #region mutationState
         private readonly HashSet<ZDOID> changed = new HashSet<ZDOID>();
         private readonly HashSet<ZDOID> models = new HashSet<ZDOID>();
         private readonly List<ZDOID> retiredEntries = new List<ZDOID>();
@@ -44,17 +39,12 @@ namespace BotanicOwnerDebug
         private readonly HashSet<Renderer> seen = new HashSet<Renderer>();
         private readonly List<Material> sourceMaterials = new List<Material>();
         private readonly List<Surface> surfaces = new List<Surface>();
-        #endregion
-        #region ownershipState
         private readonly Dictionary<long, string> names = new Dictionary<long, string>();
-        #endregion
-        #region drawState
         private readonly NativeColours colours = new NativeColours();
         private float nextRefresh;
         private float maxSqrDistance;
         private long server;
         private int frame;
-        #endregion
         internal readonly List<KeyValuePair<OwnerKey, string>> Legend =
             new List<KeyValuePair<OwnerKey, string>>();
         internal readonly string Note = "Players, effects and clusters excluded";
