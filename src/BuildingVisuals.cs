@@ -1,6 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
 
