@@ -1,5 +1,6 @@
 namespace BotanicOwnerDebug
 {
+    internal enum DisplayMode { Off, All, InteractiveAndMobs, MobsOnly }
     internal static class DisplayModes
     {
         /// <summary>

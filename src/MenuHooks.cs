@@ -3,8 +3,6 @@ using UnityEngine;
 
 namespace BotanicOwnerDebug
 {
-    internal enum DisplayMode { Off, All, InteractiveAndMobs, MobsOnly }
-
     // While the settings window is open, game input, cursor capture, scrolling
     // and the pause menu are held back.
     [HarmonyPatch(typeof(Player), "TakeInput")]
