@@ -90,7 +90,7 @@ namespace BotanicOwnerDebug
                 destructible && destructible.m_ttl <= 0f;
             // A WearNTear that is not static-positioned disqualifies the object even when a tree
             // or rock component is also present.
-            if ((!fixedSource) || (wear && !wear.m_staticPosition))
+            if (!fixedSource || wear && !wear.m_staticPosition)
             {
                 return 0;
             }
